@@ -39,8 +39,9 @@ namespace Shift.StatisticsModule.Tests
 
 		private void Write( string file, string text )
 		{
-			Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( Root, file ) ) );
-			File.WriteAllText( Path.Combine( Root, file ), text );
+			var path = Path.Combine( Root, file );
+			Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+			File.WriteAllText( path, text );
 		}
 
 		private string[] Read( string file )

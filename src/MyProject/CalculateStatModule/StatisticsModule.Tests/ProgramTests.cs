@@ -52,12 +52,13 @@ namespace Shift.StatisticsModule.Tests
 		[Fact]
 		public void CountsHeader1ValuesOfEachFileMostFrequentFirst()
 		{
-			Write( "in/a.txt", "Id|Header1|Other\n1|x|p\n2|y|q\n3|x|r\n" );
-			Write( "in/b.txt", "Header1|Id\nw|1\nz|2\nz|3\nz|4\n" );
+			// a short line, a value with a comma, and a file name with a dot that starts like a.txt
+			Write( "in/a.txt", "Id|Header1|Other\n1|x|p\n2|y|q\n3\n4|x|r\n5|u,v|s\n" );
+			Write( "in/a.old.txt", "Header1|Id\nw|1\nz|2\nz|3\nz|4\n" );
 
 			Assert.Equal( 0, Run( "in", "out" ).Code );
-			Assert.Equal( new[] { "x,2", "y,1" }, Read( "out/a_Header1.csv" ) );
-			Assert.Equal( new[] { "z,3", "w,1" }, Read( "out/b_Header1.csv" ) );
+			Assert.Equal( new[] { "x,2", "y,1", "\"u,v\",1" }, Read( "out/a_Header1.csv" ) );
+			Assert.Equal( new[] { "z,3", "w,1" }, Read( "out/a.old_Header1.csv" ) );
 		}
 
 		[Fact]

@@ -176,6 +176,9 @@ namespace Shift.StatisticsModule
 						{
 							var fieldIdexName = wordFieldsIndexNames[ position ];
 							var index = fieldIdexName.Item1;
+							// a short line has no value for this field
+							if ( index >= fields.Length )
+								continue;
 							var word = fields[ index ];
 							if ( occurencesDictionary[ position ].ContainsKey( word ) )
 								occurencesDictionary[ position ][ word ]++;
@@ -193,14 +196,16 @@ namespace Shift.StatisticsModule
 						var sortedDictionnaryList = occurencesDictionary[ position ].OrderByDescending( entry => entry.Value );
 
 						// placing the final CSV file in OutputFolder and naming the file with its name and the field's name
-						var outputCsvPath = Path.Combine( OutputFolder, file.Split( '.' )[ 0 ] + "_" + fieldIdexName.Item2.Trim() + ".csv" );
+						var outputCsvPath = Path.Combine( OutputFolder, Path.GetFileNameWithoutExtension( file ) + "_" + fieldIdexName.Item2.Trim() + ".csv" );
 						
 						// writting each word,coutn line in the csv file
 						using ( StreamWriter outputStreamWriter = new StreamWriter( outputCsvPath ) )
 						{
 							foreach ( var entry in sortedDictionnaryList )
 							{
-								outputStreamWriter.WriteLine( entry.Key + "," + entry.Value );
+								// a value holding a comma, a quote or a line break is quoted, as CSV requires
+								var value = entry.Key.IndexOfAny( new[] { ',', '"', '\r', '\n' } ) < 0 ? entry.Key : "\"" + entry.Key.Replace( "\"", "\"\"" ) + "\"";
+								outputStreamWriter.WriteLine( value + "," + entry.Value );
 							}
 						}
 						Logger.Info( "Finished writing file " + outputCsvPath );

@@ -138,7 +138,7 @@ namespace Shift.StatisticsModule
 					var wordFieldsIndexNames = new List<Tuple<int, string>>();
 
 					// List of Dictionnary to store occurences for each word, field pair
-					var occurencesDictionary = new List<Dictionary<string, int>>();
+					var occurencesDictionaries = new List<Dictionary<string, int>>();
 
 					// check fields to count
 					foreach ( var field in fields )
@@ -147,7 +147,7 @@ namespace Shift.StatisticsModule
 						{
 							// retrieving field index
 							wordFieldsIndexNames.Add( new Tuple<int, string>( Array.IndexOf( fields, field ), field ) );
-							occurencesDictionary.Add( new Dictionary<string, int> { } );
+							occurencesDictionaries.Add( new Dictionary<string, int> { } );
 						}
 					}
 
@@ -174,29 +174,29 @@ namespace Shift.StatisticsModule
 						// iterating through all fields to count with incrementing the corresponding dictionnary
 						for ( var position = 0; position < wordFieldsIndexNames.Count; position++ )
 						{
-							var fieldIdexName = wordFieldsIndexNames[ position ];
-							var index = fieldIdexName.Item1;
+							var fieldIndexName = wordFieldsIndexNames[ position ];
+							var index = fieldIndexName.Item1;
 							// a short line has no value for this field
 							if ( index >= fields.Length )
 								continue;
 							var word = fields[ index ];
-							if ( occurencesDictionary[ position ].ContainsKey( word ) )
-								occurencesDictionary[ position ][ word ]++;
+							if ( occurencesDictionaries[ position ].ContainsKey( word ) )
+								occurencesDictionaries[ position ][ word ]++;
 							else
-								occurencesDictionary[ position ].Add( word, 1 );
+								occurencesDictionaries[ position ].Add( word, 1 );
 						}
 					}
 
 					// Siorting the occurences dictionnaries and writing results on CSV files
 					for ( var position = 0; position < wordFieldsIndexNames.Count; position++ )
 					{
-						var fieldIdexName = wordFieldsIndexNames[ position ];
+						var fieldIndexName = wordFieldsIndexNames[ position ];
 
 						// Sorting the dictionnary and transforming it to a list
-						var sortedDictionnaryList = occurencesDictionary[ position ].OrderByDescending( entry => entry.Value );
+						var sortedDictionnaryList = occurencesDictionaries[ position ].OrderByDescending( entry => entry.Value );
 
 						// placing the final CSV file in OutputFolder and naming the file with its name and the field's name
-						var outputCsvPath = Path.Combine( OutputFolder, Path.GetFileNameWithoutExtension( file ) + "_" + fieldIdexName.Item2.Trim() + ".csv" );
+						var outputCsvPath = Path.Combine( OutputFolder, Path.GetFileNameWithoutExtension( file ) + "_" + fieldIndexName.Item2.Trim() + ".csv" );
 						
 						// writting each word,coutn line in the csv file
 						using ( StreamWriter outputStreamWriter = new StreamWriter( outputCsvPath ) )
